@@ -235,6 +235,11 @@ namespace Meltazo
             MeltazoUtil.SetCurrentUserRegistryKey("", RegKeyCheckFWUpdate, AEnable == true ? "1":"0");
         }
 
+        public static bool IsAutoCheckFirmwareUpdateEnabled()
+        {
+            return MeltazoUtil.GetCurrentUserRegistryKey("", RegKeyCheckFWUpdate, "1") == "1";
+        }
+
         private static void RenewAutoCheckFirmwareUpdateDate()
         {
             string keyName = RegKeyLastCheckFWUpdate;
