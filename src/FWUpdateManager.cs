@@ -24,7 +24,7 @@ namespace Meltazo
 
         public static string FirmwareID = "";
         public static string DeviceName = "";
-        public static string SerialNumer = "";
+        public static string SerialNumber = "";
 
         private const string RegKeyCheckFWUpdate = "CheckFirmwareUpdate";
         private const string RegKeyLastCheckFWUpdate = "LastCheckFirmwareUpdate";
@@ -41,9 +41,9 @@ namespace Meltazo
             DeviceName = aDeviceName;
         }
 
-        public static void SetSerialNumer(string aSerialNumber)
+        public static void SetSerialNumber(string aSerialNumber)
         {
-            SerialNumer = aSerialNumber;
+            SerialNumber = aSerialNumber;
         }
 
         public static void AutoCheckFirmwareUpdate(string ACurrentVersion)

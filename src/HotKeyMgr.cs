@@ -70,7 +70,7 @@ namespace Meltazo
 
         static List<SoundCoreObject> SndCoreCtrlList = null;
 
-        HKDetectLibrary.CTHotkeyCallback CTHotkeyCallbacProc = null;
+        HKDetectLibrary.CTHotkeyCallback CTHotkeyCallbackProc = null;
 
         static bool CTHotKeyInitialized = false;
 
@@ -81,7 +81,7 @@ namespace Meltazo
                 SndCoreCtrlList = new List<SoundCoreObject>();
             }
 
-            CTHotkeyCallbacProc = new HKDetectLibrary.CTHotkeyCallback(CTHotkeyCallbackFunc);
+            CTHotkeyCallbackProc = new HKDetectLibrary.CTHotkeyCallback(CTHotkeyCallbackFunc);
 
             CTHotKeyInitialized = InitializeCTHotkey();
         }
@@ -340,7 +340,7 @@ namespace Meltazo
         {
             try
             {
-                return HKDetectLibrary.CTInitHotkey(ProductInfo.GetSupportedSoftwareFlag(), CTHotkeyCallbacProc, 0) == MalConst.S_OK;
+                return HKDetectLibrary.CTInitHotkey(ProductInfo.GetSupportedSoftwareFlag(), CTHotkeyCallbackProc, 0) == MalConst.S_OK;
             }
             catch
             {

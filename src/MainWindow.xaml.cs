@@ -15,7 +15,7 @@ namespace Meltazo
 
             FWUpdateManager.SetFirmwareID(MalLgcyLib.DeviceFirmwareID);
             FWUpdateManager.SetDeviceName(MalLgcyLib.DeviceName);
-            FWUpdateManager.SetSerialNumer(MalLgcyLib.DeviceSerialNumber);
+            FWUpdateManager.SetSerialNumber(MalLgcyLib.DeviceSerialNumber);
 
             CurrentPage = new SettingsPage(MalLgcyLib.DeviceEndpointID, MalLgcyLib.DeviceFirmwareVersion);
             CurrentPage.ResetDeviceInfo();
