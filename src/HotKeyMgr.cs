@@ -147,8 +147,7 @@ namespace Meltazo
 
         private int CTHotkeyCallbackFunc(int eEvent, IntPtr ACTHotkey, int lpClientData)
         {
-            HKDetectLibrary.CTHOTKEY sHotkey = new HKDetectLibrary.CTHOTKEY();
-            sHotkey = (HKDetectLibrary.CTHOTKEY)Marshal.PtrToStructure(ACTHotkey, typeof(HKDetectLibrary.CTHOTKEY));
+            HKDetectLibrary.CTHOTKEY sHotkey = (HKDetectLibrary.CTHOTKEY)Marshal.PtrToStructure(ACTHotkey, typeof(HKDetectLibrary.CTHOTKEY));
 
             ReceiveCallback(eEvent, sHotkey.szEPID, (HotKeyTask)sHotkey.nTaskID);
 
@@ -195,7 +194,6 @@ namespace Meltazo
 
                     for (int i = 0; i < CTHotKeyCollection.dwCount; i++)
                     {
-                        hotkeys[i] = new HKDetectLibrary.CTHOTKEY();
                         hotkeys[i] = (HKDetectLibrary.CTHOTKEY)Marshal.PtrToStructure(pCTHotKeyAddr, typeof(HKDetectLibrary.CTHOTKEY));
 
                         cbCTHKStruct = Marshal.SizeOf(hotkeys[i]);
@@ -247,7 +245,7 @@ namespace Meltazo
                 hotkeys[i] = new HKDetectLibrary.CTHOTKEY();
                 hotkeys[i].nTaskID = (uint)AHKInfoList[i].TaskID;
                 hotkeys[i].nModifiers = AHKInfoList[i].ModifierKey;
-                hotkeys[i].nVirtKey = (uint)KeyInterop.VirtualKeyFromKey((System.Windows.Input.Key)AHKInfoList[i].VirtualKey);
+                hotkeys[i].nVirtKey = (uint)KeyInterop.VirtualKeyFromKey((Key)AHKInfoList[i].VirtualKey);
                 hotkeys[i].nEnableKey = (uint)(AHKInfoList[i].IsEnabled ? 1 : 0);
                 hotkeys[i].szEPID = AEndpointID;
             }
@@ -389,15 +387,15 @@ namespace Meltazo
             {
                 string keys = "";
 
-                if ((ModifierKey & (uint)Meltazo.HotKeyModifier.CTRL) != 0)
+                if ((ModifierKey & (uint)HotKeyModifier.CTRL) != 0)
                 {
                     keys += MeltazoUtil.GetResourceString("resStrKeyCtrl") + " + ";
                 }
-                if ((ModifierKey & (uint)Meltazo.HotKeyModifier.SHIFT) != 0)
+                if ((ModifierKey & (uint)HotKeyModifier.SHIFT) != 0)
                 {
                     keys += MeltazoUtil.GetResourceString("resStrKeyShift") + " + ";
                 }
-                if ((ModifierKey & (uint)Meltazo.HotKeyModifier.ALT) != 0)
+                if ((ModifierKey & (uint)HotKeyModifier.ALT) != 0)
                 {
                     keys += MeltazoUtil.GetResourceString("resStrKeyAlt") + " + ";
                 }
