@@ -8,7 +8,6 @@ namespace Meltazo
   /// </summary>
   public class MeltazoPage : Page
   {
-    // Methods
     public virtual void UnloadPage() {}
 
     public virtual void StopActivities() {}
