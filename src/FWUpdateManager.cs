@@ -216,8 +216,7 @@ namespace Meltazo
 
         public static DateTime GetLastCheckFirmwareUpdateDate()
         {
-            string keyName = RegKeyLastCheckFWUpdate;     
-            keyName = AppendFWInfo(keyName);
+            string keyName = AppendFWInfo(RegKeyLastCheckFWUpdate);
 
             long ticks = MeltazoUtil.GetCurrentUserRegistryKey("", keyName, (long)0);
             try
@@ -242,8 +241,7 @@ namespace Meltazo
 
         private static void RenewAutoCheckFirmwareUpdateDate()
         {
-            string keyName = RegKeyLastCheckFWUpdate;
-            keyName = AppendFWInfo(keyName);
+            string keyName = AppendFWInfo(RegKeyLastCheckFWUpdate);
             MeltazoUtil.SetCurrentUserRegistryKey("", keyName, DateTime.Now.ToBinary());
         }
 
@@ -353,8 +351,7 @@ namespace Meltazo
 
         public static string GetLatestFWVersion()
         {
-            string keyName = RegKeyLatestFWVersion;
-            keyName = AppendFWInfo(keyName);
+            string keyName = AppendFWInfo(RegKeyLatestFWVersion);
 
             string fwVer = MeltazoUtil.GetCurrentUserRegistryKey("", keyName, "0.0.0");
             if (string.IsNullOrEmpty(fwVer))
@@ -365,8 +362,7 @@ namespace Meltazo
 
         public static void SetLatestFWVersion(string strFWVer)
         {
-            string keyName = RegKeyLatestFWVersion;
-            keyName = AppendFWInfo(keyName);
+            string keyName = AppendFWInfo(RegKeyLatestFWVersion);
 
             MeltazoUtil.SetCurrentUserRegistryKey("", keyName, strFWVer);
         }
