@@ -133,6 +133,9 @@ namespace Meltazo
                 string CLSID = MalLgcyLib.GetMeltazoCLSID(AEndpointID);
 
                 SoundCoreObject soundCore = GetSoundCoreObject(CLSID, AEndpointID);
+                if (soundCore == null)
+                    return;
+
                 switch (ATaskID)
                 {
                     case HotKeyTask.ScoutModeOn: soundCore.SetParamBool(MeltazoControlID.ScoutModeOnOff, true); break;
@@ -158,7 +161,7 @@ namespace Meltazo
         {
             for (int i = 0; i < SndCoreCtrlList.Count; i++)
             {
-                if (SndCoreCtrlList[i].GetEndpointID == AEndpointID)
+                if (SndCoreCtrlList[i].GetEndpointID.ToLower() == AEndpointID.ToLower())
                 {
                     return SndCoreCtrlList[i];
                 }
@@ -299,7 +302,12 @@ namespace Meltazo
             }
 
             if (CTCollection.pCTHotkeyArray != IntPtr.Zero)
+            {
+                // Frees the endpoint strings that StructureToPtr copied, then the array itself
+                for (int i = 0; i < hotkeys.Length; i++)
+                    Marshal.DestroyStructure(CTCollection.pCTHotkeyArray + i * Marshal.SizeOf(typeof(HKDetectLibrary.CTHOTKEY)), typeof(HKDetectLibrary.CTHOTKEY));
                 Marshal.FreeHGlobal(CTCollection.pCTHotkeyArray);
+            }
 
             if (IsOK)
                 CallHotKeyStatusChanged(AEndpointID);

@@ -19,5 +19,15 @@ namespace Meltazo.Tests
 
             hotKeyMgr.Uninitialize();
         }
+
+        [Fact]
+        public void HotKeyPressedForDeviceThatFailsToInitializeIsIgnored()
+        {
+            HotKeyMgr hotKeyMgr = new HotKeyMgr();
+
+            hotKeyMgr.ReceiveCallback(HKDetectLibrary.CTHK_CALLBACKEVENT_HKPRESSED, "{0.0.0.00000000}.{unknown}", HotKeyTask.ScoutModeOn);
+
+            hotKeyMgr.Uninitialize();
+        }
     }
 }
