@@ -147,6 +147,7 @@ namespace Meltazo
                             catch (Exception ex)
                             {
                                 Util.PrintDebug(ex.Message);
+                                OnDownloadProgressCallback(CCTSoftwareUpdate.DownloadStatus.DL_ERROR, 0);
                             }
                         }
                     }
@@ -342,6 +343,7 @@ namespace Meltazo
                 catch(Exception ex)
                 {
                     Util.PrintDebug(ex.Message);
+                    result = UpdateCheckStatus.FailToCheck;
                 }                
             }
 
